@@ -120,8 +120,9 @@ public partial class MainWindow : Window
 
     private void UpdatePlayButton()
     {
-        PlayButton.Content = IsInstalled ? "Play" : "Install";
-        SettingsButton.IsEnabled = IsInstalled;
+        var installed = IsInstalled;
+        PlayButton.Content = installed ? "Play" : "Install";
+        SettingsButton.IsEnabled = installed;
     }
 
     private async void OnPlay(object sender, RoutedEventArgs e)
