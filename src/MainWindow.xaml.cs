@@ -150,9 +150,10 @@ public partial class MainWindow : Window
             var dialog = new InstallWindow(size) { Owner = this };
             if (dialog.ShowDialog() == true)
             {
+                var folder = dialog.Folder;
                 MessageText.Text = "Installing…";
-                await Installer.InstallAsync(_http, _config.DownloadUrl, dialog.Folder, CancellationToken.None);
-                _config.InstallFolder = dialog.Folder;
+                await Installer.InstallAsync(_http, _config.DownloadUrl, folder, CancellationToken.None);
+                _config.InstallFolder = folder;
                 _config.Save();
                 MessageText.Text = string.Empty;
             }
