@@ -28,10 +28,10 @@ public partial class InstallWindow : Window
     {
         string folder = FolderBox.Text.Trim();
         string? error = Installer.Validate(folder, _downloadSize);
-        // DriveInfo needs a rooted path; relative or partial input shows no free space instead of
-        // throwing.
+        // DriveInfo takes only a drive letter's root; relative or partial input and network shares
+        // show no free space instead of throwing.
         string? root = Path.IsPathFullyQualified(folder) ? Path.GetPathRoot(folder) : null;
-        string space = root is not null && new DriveInfo(root) is { IsReady: true } d
+        string space = root is not null && char.IsAsciiLetter(root[0]) && new DriveInfo(root) is { IsReady: true } d
             ? $" · free on {root}: {d.AvailableFreeSpace / 1073741824.0:N1} GB"
             : string.Empty;
         // 1048576 is 1024², so 52428800 bytes shows as "50 MB".

@@ -79,7 +79,7 @@ public partial class MainWindow : Window
             }
             catch (Exception ex) when (ex is NotSupportedException or FormatException or IOException)
             {
-                // A cached file cut short by a failed download is not an image: the slide shows without it.
+                // A served file that is not an image: the slide shows without it.
             }
         }
     }

@@ -117,14 +117,17 @@ public sealed partial class FeedClient
                 timeout.CancelAfter(TimeSpan.FromSeconds(6));
                 var bytes = await _http.GetByteArrayAsync(new Uri(feed.BaseUri, relativePath), timeout.Token)
                     .ConfigureAwait(false);
-                await File.WriteAllBytesAsync(target, bytes, cancellationToken).ConfigureAwait(false);
+                // Written beside the target and then moved in, so a failed write leaves no cut-short
+                // image for later calls to reuse.
+                await File.WriteAllBytesAsync(target + ".tmp", bytes, cancellationToken).ConfigureAwait(false);
+                File.Move(target + ".tmp", target, overwrite: true);
             }
 
             return new Uri(target).AbsoluteUri;
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
         {
-            // A partial failure still returns the image if it was written before the error.
+            // Another call may have completed the same image meanwhile.
             return File.Exists(target) ? new Uri(target).AbsoluteUri : null;
         }
     }
