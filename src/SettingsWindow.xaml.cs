@@ -50,7 +50,7 @@ public partial class SettingsWindow : Window
         }
 
         ResolutionBox.ItemsSource = resolutions
-            .Select(r => new Choice($"{r.Item1}x{r.Item2}", $"{r.Item1} × {r.Item2}"))
+            .Select(r => new Choice($"{r.Width}x{r.Height}", $"{r.Width} × {r.Height}"))
             .ToList();
         // The saved size is always in the list at this point, so this index is never -1.
         ResolutionBox.SelectedIndex = resolutions.IndexOf((s.WindowWidth, s.WindowHeight));

@@ -168,7 +168,7 @@ public sealed class GameSettings
     }
 
     /// <summary>The display's modes, distinct and sorted; a new list each call.</summary>
-    public static List<(int, int)> GetDisplayResolutions()
+    public static List<(int Width, int Height)> GetDisplayResolutions()
     {
         var modes = new SortedSet<(int, int)>();
         var mode = new DevMode { Size = (short)Marshal.SizeOf<DevMode>() };
