@@ -6,12 +6,12 @@ using AlsaLix.Services;
 
 namespace AlsaLix;
 
+/// <summary>
+/// Dialog over a caller-owned GameSettings; controls are filled once from it and written back
+/// only on OK, so Cancel leaves it unchanged except for the forget-login flag.
+/// </summary>
 public partial class SettingsWindow : Window
 {
-    /// <summary>
-    /// Dialog over a caller-owned GameSettings; controls are filled once from it and written back
-    /// only on OK, so Cancel leaves it unchanged except for the forget-login flag.
-    /// </summary>
     private readonly GameSettings _settings;
     private int _lastSound = 5;
     private int _lastMusic = 5;
