@@ -1,5 +1,6 @@
 using System.IO;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;
 using AlsaLix.Services;
@@ -24,7 +25,7 @@ public partial class InstallWindow : Window
     /// </summary>
     public string Folder => Path.GetFullPath(FolderBox.Text.Trim());
 
-    private void OnFolderChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+    private void OnFolderChanged(object sender, TextChangedEventArgs e)
     {
         string folder = FolderBox.Text.Trim();
         string? error = Installer.Validate(folder, _downloadSize);

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using AlsaLix.Services;
 
@@ -73,7 +74,7 @@ public partial class SettingsWindow : Window
         UpdateVolumeLabels();
     }
 
-    private static void Select(System.Windows.Controls.ComboBox box, IReadOnlyList<Choice> choices, string value)
+    private static void Select(ComboBox box, IReadOnlyList<Choice> choices, string value)
     {
         box.ItemsSource = choices;
         // An unknown or differently cased saved value falls back to the first choice rather than
@@ -110,10 +111,10 @@ public partial class SettingsWindow : Window
         s.MusicVolume = (int)MusicSlider.Value;
     }
 
-    private void OnNavChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void OnNavChanged(object sender, SelectionChangedEventArgs e)
     {
         // Order must match the Nav items: Account, Window, Rendering, Audio.
-        var panels = new System.Windows.FrameworkElement[] { AccountPanel, WindowPanel, RenderingPanel, AudioPanel };
+        var panels = new FrameworkElement[] { AccountPanel, WindowPanel, RenderingPanel, AudioPanel };
         for (var i = 0; i < panels.Length; i++)
         {
             panels[i].Visibility = i == Nav.SelectedIndex ? Visibility.Visible : Visibility.Collapsed;
